@@ -45,7 +45,7 @@ public class PodiumAuthService : IAuthService
         try
         {
             var client = new RestClient(new RestClientOptions(
-                "https://www.googleapis.com/identitytoolkit/v3/relyingparty/verifyPassword" +
+                (Environment.GetEnvironmentVariable("PODIUM_IDENTITY_TOOLKIT_URL") ?? "https://www.googleapis.com/identitytoolkit/v3/relyingparty/verifyPassword") +
                 $"?key={_tenantInfo.FirebaseApiKey}")
             {
                 MaxTimeout = 30000,
