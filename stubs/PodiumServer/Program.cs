@@ -1,7 +1,6 @@
 // Stand-in for the Podium web service and its sign-in service (the Identity Toolkit verifyPassword call):
 // answers the plug-in and the loader from the files in data/ and updates/.
 using System.Collections.Concurrent;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.FileProviders;
 
@@ -21,15 +20,16 @@ string TenantId() => Read<Tenant>("tenant.json").TenantId;
 string Base64Url(object value) => Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(value))
     .TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
+// Tenant discovery: the tenant id in a header, no body.
 app.MapGet("/api/checker", (HttpResponse response) =>
 {
     response.Headers["X-Tenant-Id"] = TenantId();
     return Results.NoContent();
 });
 
-app.MapPost("/identitytoolkit/v3/relyingparty/verifyPassword", (HttpRequest request) =>
+// Sign-in: the users of data/users.json; the token is an unsigned JWT that the client only decodes.
+app.MapPost("/identitytoolkit/v3/relyingparty/verifyPassword", (IFormCollection form) =>
 {
-    var form = request.Form;
     var user = Read<User[]>("users.json").FirstOrDefault(u => string.Equals(u.Email, form["email"], StringComparison.OrdinalIgnoreCase));
     if (user == null || form["tenantId"] != TenantId())
         return Results.BadRequest(new { error = new { message = "EMAIL_NOT_FOUND" } });
@@ -41,8 +41,9 @@ app.MapPost("/identitytoolkit/v3/relyingparty/verifyPassword", (HttpRequest requ
     var idToken = Base64Url(new { alg = "none", typ = "JWT" }) + "." + Base64Url(payload) + ".";
     tokens[idToken] = user;
     return Results.Ok(new { idToken, refreshToken = Guid.NewGuid().ToString("N"), expiresIn = "3600", localId = user.LocalId });
-});
+}).DisableAntiforgery();
 
+// Every other /api call needs a token issued above and the tenant's id.
 var api = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
 {
     var request = context.HttpContext.Request;
@@ -76,6 +77,7 @@ api.MapGet("/models/{id}", (string id) =>
         : Results.NotFound();
 });
 
+// Usage events: recorded and printed, one line each.
 api.MapPost("/events", (JsonElement body, HttpContext context) =>
 {
     var line = $"event from {((User)context.Items["user"]!).Email}: {JsonSerializer.Serialize(body)}";
@@ -84,6 +86,7 @@ api.MapPost("/events", (JsonElement body, HttpContext context) =>
     return Results.NoContent();
 });
 
+// The loader's update files: updates/{version}/..., read at each request.
 app.UseStaticFiles(new StaticFileOptions
 {
     FileProvider = new PhysicalFileProvider(updates),
