@@ -2,7 +2,9 @@
 # Builds everything and runs all tests against the server stand-in; fails when any step fails.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-grep -q 'demo.app-qa.tenanthub.example' /etc/hosts || echo '127.0.0.1 demo.app-qa.tenanthub.example' >> /etc/hosts
+for host in demo.app-qa.tenanthub.example dev.plugins.example; do
+    grep -q " $host" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
+done
 dotnet build Podium.sln
 (cd stubs/PodiumServer && exec dotnet bin/Debug/net8.0/PodiumServer.dll --urls http://127.0.0.1:80) > /tmp/podium-server.log 2>&1 &
 server=$!

@@ -309,6 +309,27 @@ namespace Podium_AutoCAD.Commands
             }
         }
 
+        [CommandMethod("PODIUM_COLOR_TRANSPORT")]
+        public static void ColorByTransport() => ColorisationHelpers.ColorByTransportMetric();
+
+        [CommandMethod("PODIUM_COLOR_PREFABRICATION")]
+        public static void ColorByPrefabrication() => ColorisationHelpers.ColorByPrefabricationMetric();
+
+        [CommandMethod("PODIUM_COLOR_REPETITION")]
+        public static void ColorByRepetition() => ColorisationHelpers.ColorByRepetitionMetric();
+
+        [CommandMethod("PODIUM_COLOR_ASSEMBLY")]
+        public static void ColorByAssembly() => ColorisationHelpers.ColorByAssemblyMetric();
+
+        [CommandMethod("PODIUM_COLOR_DEFAULT")]
+        public static void ColorByDefault() => ColorisationHelpers.ColorByDefault();
+
+        [CommandMethod("PODIUM_CREATE_UNIT_LAYERS")]
+        public static void CreateUnitLayers() => ApartmentUnitHelpers.CreateUnitLayers();
+
+        [CommandMethod("PODIUM_EXPORT_UNIT")]
+        public static void ExportUnit() => _ = ApartmentUnitHelpers.RunRoomProcessingCommand();
+
         #region Dialog
         /// <summary>
         /// Wraps a native window handle so it can serve as a Windows Forms dialog owner.

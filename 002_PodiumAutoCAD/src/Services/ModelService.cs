@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Windows;
+using Newtonsoft.Json.Linq;
 using Podium_AutoCAD.Utils.lib;
+using RestSharp;
 
 
 
@@ -9,8 +10,24 @@ namespace Podium_AutoCAD.Services
     public class ModelService
     {
         /// <summary>
-        /// This is an empty service with no state or behaviour.
+        /// Holds no state; each call asks the web service of the signed-in session.
         /// </summary>
         public ModelService() { }
+
+        /// <summary>
+        /// Retrieves a model document; null when the service returns none (unknown id or failed
+        /// request).
+        /// </summary>
+        public JObject GetModel(string modelId)
+        {
+            var response = PodiumWebserviceAPIHelper.ExecuteRequestAsync($"models/{modelId}", Method.Get).GetAwaiter().GetResult();
+
+            if (!response.IsSuccessful || string.IsNullOrEmpty(response.Content))
+            {
+                return null;
+            }
+
+            return JObject.Parse(response.Content);
+        }
     }
 }

@@ -7,7 +7,7 @@ using Podium_AutoCAD.Json;
 using Podium_AutoCAD.Data;
 
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using Podium_AutoCAD.Json.ApartmentUnitJson;
+using static Podium_AutoCAD.Json.ApartmentUnitJson;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -163,6 +163,11 @@ namespace Podium_AutoCAD.ViewModels
                     $"ModelId={loadedModelId}, " +
                     $"Source=autocad");
 
+                UpdateDrawingSummaryInfo(
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument,
+                    Podium.Shared.Services.SessionManager.Instance.GetAuth().Email,
+                    loadedModelId);
+
                 TrackScenarioLoaded(loadedModelId, loadedModelType);
 
                 // The window closes only on full success. Every early return above leaves it open
@@ -185,8 +190,20 @@ namespace Podium_AutoCAD.ViewModels
             }
         }
 
+        /// <summary>
+        /// Records the loaded model id (podium_modelid, which PODIUM_SET_MODEL_ID offers as its
+        /// default) and the user (podium_username) in the drawing's custom properties, replacing
+        /// earlier values.
+        /// </summary>
         private void UpdateDrawingSummaryInfo(Autodesk.AutoCAD.ApplicationServices.Document doc, string username, string loadedModelId)
         {
+            using (doc.LockDocument())
+            {
+                var builder = new Autodesk.AutoCAD.DatabaseServices.DatabaseSummaryInfoBuilder(doc.Database.SummaryInfo);
+                builder.CustomPropertyTable["podium_modelid"] = loadedModelId;
+                builder.CustomPropertyTable["podium_username"] = username;
+                doc.Database.SummaryInfo = builder.ToDatabaseSummaryInfo();
+            }
         }
 
         private void TrackScenarioLoaded(string loadedModelId, string loadedModelType)

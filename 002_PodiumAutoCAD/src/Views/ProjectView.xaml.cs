@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Podium_AutoCAD.Views
+{
+    /// <summary>
+    /// Shown in MainView by MainViewModel.SwitchView; its DataContext is the matching view model.
+    /// </summary>
+    public partial class ProjectView : UserControl
+    {
+        public ProjectView()
+        {
+            InitializeComponent();
+        }
+    }
+}
