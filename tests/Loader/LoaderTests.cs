@@ -8,9 +8,8 @@ using Xunit;
 namespace Podium.Tests.Loader
 {
     /// <summary>
-    /// The loader as AutoCAD starts it: the AutoCAD stand-in loads Podium_AutoCAD.Loader.dll from the
-    /// folder where it is installed beside the plug-in, with the local application data in a
-    /// temporary folder.
+    /// The loader and the plug-in as AutoCAD starts them: the AutoCAD stand-in loads them from the
+    /// folder where they are installed, with the local application data in a temporary folder.
     /// </summary>
     public class LoaderTests
     {
@@ -26,8 +25,14 @@ namespace Podium.Tests.Loader
                 File.WriteAllText(Path.Combine(root, "loader.settings.json"), JObject.FromObject(settings).ToString());
             }
 
+            return (RunHost("Podium_AutoCAD.Loader.dll", data, commands), root);
+        }
+
+        /// <summary>Runs the AutoCAD stand-in with an installed DLL and the commands typed at its prompt.</summary>
+        private static string RunHost(string dll, string data, string commands)
+        {
             string host = Path.Combine(Acad.RepoRoot, "stubs", "AcadHost", "bin", "Debug", "net8.0-windows", "AcadHost.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{host}\" \"{Path.Combine(Installed, "Podium_AutoCAD.Loader.dll")}\"")
+            var start = new ProcessStartInfo("dotnet", $"\"{host}\" \"{Path.Combine(Installed, dll)}\"")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -38,7 +43,7 @@ namespace Podium.Tests.Loader
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            return (output, root);
+            return output;
         }
 
         private static string Log(string root) => string.Concat(Directory.GetFiles(Path.Combine(root, "logs")).Select(File.ReadAllText));
@@ -63,6 +68,29 @@ namespace Podium.Tests.Loader
             };
             File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest.ToString());
             return $"http://127.0.0.1/autocad/{{autocadVersion}}/{name}/manifest.json";
+        }
+
+        [Fact]
+        public void PluginStartsAndEveryCommandAnswersToItsName()
+        {
+            // Each command's prompts are answered on the lines after it; the login window and the
+            // properties report are WPF and Windows Forms, which can't load here.
+            string output = RunHost("Podium_AutoCAD.dll", Directory.CreateTempSubdirectory().FullName, string.Join("\n",
+                "PODIUM_LOGIN", "PODIUM_SET_MODEL_ID", "", "PODIUM_GENERATE_ALL_ELEMENTS", "PODIUM_GENERATE_SPATIAL_ELEMENTS",
+                "PODIUM_GENERATE_STRUCTURAL_ELEMENTS", "PODIUM_GENERATE_SERVICES_ELEMENTS", "PODIUM_READ_XDATA", "last",
+                "PODIUM_GET_PROPERTIES", "PODIUM_CREATE_PLAN", "PODIUM_ADD_ANNOTATION", "PODIUM_SUPPORT", "PODIUM_COLOR_TRANSPORT",
+                "PODIUM_COLOR_PREFABRICATION", "PODIUM_COLOR_REPETITION", "PODIUM_COLOR_ASSEMBLY", "PODIUM_COLOR_DEFAULT",
+                "PODIUM_CREATE_UNIT_LAYERS", "PODIUM_EXPORT_UNIT", "", ""));
+
+            Assert.DoesNotContain("Unknown command", output);
+            Assert.Contains("Could not load file or assembly 'PresentationFramework", output);
+            Assert.Contains("Not authenticated. Please login first.", output);
+            Assert.Equal(6, output.Split("No Podium data detected. Set Model ID first.").Length - 1);
+            Assert.Contains("Select an entity with XData:", output);
+            Assert.Contains("Could not load file or assembly 'System.Windows.Forms", output);
+            Assert.Contains("https://knowledge.example/add-in-for-autocad", output);
+            Assert.Equal(5, output.Split("Model data not loaded. Please load the model first.").Length - 1);
+            Assert.Contains("Operation cancelled or no name provided.", output);
         }
 
         [Fact]
