@@ -30,7 +30,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Database Database { get; }
         public Editor Editor { get; }
-        public string Name { get; set; } = "Drawing1.dwg";
         internal TextReader Input { get; }
 
         /// <summary>
@@ -68,30 +67,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public sealed class DocumentCollection : System.Collections.IEnumerable
+    public sealed class DocumentCollection
     {
-        private readonly List<Document> _documents = new List<Document>();
-        private Document _active;
-
-        public int Count => _documents.Count;
-
-        /// <summary>
-        /// The active document; setting one not yet in the collection adds it.
-        /// </summary>
-        public Document MdiActiveDocument
-        {
-            get => _active;
-            set
-            {
-                if (value != null && !_documents.Contains(value))
-                {
-                    _documents.Add(value);
-                }
-                _active = value;
-            }
-        }
-
-        public System.Collections.IEnumerator GetEnumerator() => _documents.ToList().GetEnumerator();
+        public Document MdiActiveDocument { get; set; }
     }
 
     public static class Application
@@ -104,7 +82,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             remove => Core.Application.Idle -= value;
         }
 
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
         public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) => Core.Application.ShowModalDialog(form);

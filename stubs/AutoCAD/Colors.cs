@@ -7,12 +7,7 @@ namespace Autodesk.AutoCAD.Colors
         ByLayer = 192,
         ByBlock = 193,
         ByColor = 194,
-        ByAci = 195,
-        ByPen = 196,
-        Foreground = 197,
-        LayerOff = 198,
-        LayerFrozen = 199,
-        None = 200
+        ByAci = 195
     }
 
     public sealed class Color : IEquatable<Color>
@@ -36,9 +31,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
 
         public static Color FromRgb(byte red, byte green, byte blue) =>
             new Color(ColorMethod.ByColor, NearestIndex(red, green, blue), red, green, blue);
@@ -121,13 +113,5 @@ namespace Autodesk.AutoCAD.Colors
 
         public override bool Equals(object obj) => obj is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
-        public static bool operator ==(Color a, Color b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !(a == b);
-
-        public override string ToString() =>
-            ColorMethod == ColorMethod.ByColor ? $"{Red},{Green},{Blue}"
-            : ColorMethod == ColorMethod.ByLayer ? "BYLAYER"
-            : ColorMethod == ColorMethod.ByBlock ? "BYBLOCK"
-            : ColorIndex.ToString();
     }
 }

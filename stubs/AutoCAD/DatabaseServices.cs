@@ -9,32 +9,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode
     {
         ForRead = 0,
-        ForWrite = 1,
-        ForNotify = 2
+        ForWrite = 1
     }
 
     public enum DxfCode
     {
-        Operator = -4,
         Start = 0,
-        Text = 1,
-        BlockName = 2,
-        Handle = 5,
-        LinetypeName = 6,
         LayerName = 8,
         Color = 62,
         ExtendedDataAsciiString = 1000,
         ExtendedDataRegAppName = 1001,
-        ExtendedDataControlString = 1002,
-        ExtendedDataLayerName = 1003,
-        ExtendedDataBinaryChunk = 1004,
-        ExtendedDataHandle = 1005,
-        ExtendedDataXCoordinate = 1010,
-        ExtendedDataReal = 1040,
-        ExtendedDataDist = 1041,
-        ExtendedDataScale = 1042,
-        ExtendedDataInteger16 = 1070,
-        ExtendedDataInteger32 = 1071
+        ExtendedDataReal = 1040
     }
 
     public readonly struct TypedValue
@@ -45,12 +30,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Value = value;
         }
 
-        public TypedValue(int typeCode) : this(typeCode, null) { }
-
         public short TypeCode { get; }
         public object Value { get; }
-
-        public override string ToString() => $"({TypeCode},{Value})";
     }
 
     public sealed class ResultBuffer : IEnumerable, IDisposable
@@ -73,7 +54,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public readonly struct Handle : IEquatable<Handle>
+    public readonly struct Handle
     {
         public Handle(long value)
         {
@@ -81,12 +62,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public long Value { get; }
-
-        public bool Equals(Handle other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is Handle h && Equals(h);
-        public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Equals(b);
-        public static bool operator !=(Handle a, Handle b) => !a.Equals(b);
 
         /// <summary>
         /// Upper-case hex, as AutoCAD shows handles (e.g. "1A").
@@ -108,31 +83,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public static ObjectId Null => default;
         public bool IsNull => Object == null;
-        public bool IsValid => Object != null && Object.Database != null;
         public bool IsErased => Object != null && Object.IsErased;
         public Handle Handle => Object?.Handle ?? default;
-        public Database Database => Object?.Database;
 
         public bool Equals(ObjectId other) => ReferenceEquals(Object, other.Object);
         public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
         public override int GetHashCode() => Object == null ? 0 : Object.GetHashCode();
-        public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-        public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-        public override string ToString() => "(" + Handle + ")";
     }
 
     public class ObjectIdCollection : Collection<ObjectId>
     {
-        public ObjectIdCollection() { }
-
         public ObjectIdCollection(ObjectId[] ids) : base(new List<ObjectId>(ids)) { }
     }
 
-    public class DBObjectCollection : Collection<DBObject>, IDisposable
+    public class DBObjectCollection : Collection<DBObject>
     {
-        public void Dispose()
-        {
-        }
     }
 
     /// <summary>
@@ -146,10 +111,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database { get; internal set; }
         public Handle Handle { get; internal set; }
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
-        public ObjectId OwnerId => Owner == null ? ObjectId.Null : Owner.ObjectId;
         public bool IsErased { get; private set; }
-        public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
         internal DBObject Owner { get; set; }
 
         /// <summary>
@@ -157,10 +119,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// </summary>
         internal virtual string DxfName => GetType().Name.ToUpperInvariant();
 
-        public void UpgradeOpen() => IsWriteEnabled = true;
-        public void DowngradeOpen() => IsWriteEnabled = false;
-        public void Erase() => Erase(true);
-        public void Erase(bool erasing) => IsErased = erasing;
+        public void UpgradeOpen()
+        {
+        }
 
         /// <summary>
         /// All XData, each application's part starting with its 1001 name entry; null when none.
@@ -255,18 +216,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class Database : IDisposable
+    public sealed class Database
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 1;
         internal readonly List<Transaction> Transactions = new List<Transaction>();
 
-        public Database() : this(true, true) { }
-
         /// <summary>
         /// A new drawing: model and paper space, layer "0", the ACAD application.
         /// </summary>
-        public Database(bool buildDefaultDrawing, bool noDocument)
+        public Database()
         {
             TransactionManager = new TransactionManager(this);
             BlockTableId = AddTable(new BlockTable());
@@ -326,10 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.Database = null;
             obj.Owner = null;
         }
-
-        public void Dispose()
-        {
-        }
     }
 
     public sealed class TransactionManager
@@ -341,17 +296,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _database = database;
         }
 
-        public Transaction TopTransaction => _database.Transactions.LastOrDefault();
-        public int NumberOfActiveTransactions => _database.Transactions.Count;
-
         public Transaction StartTransaction()
         {
             var tr = new Transaction(_database);
             _database.Transactions.Add(tr);
             return tr;
         }
-
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
     }
 
     /// <summary>
@@ -371,9 +321,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
             if (_ended)
             {
@@ -387,7 +335,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new InvalidOperationException("eWasErased");
             }
-            id.Object.IsWriteEnabled = mode == OpenMode.ForWrite;
             return id.Object;
         }
 
@@ -454,14 +401,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>
-    /// A table of named records (names are case-insensitive); enumerates its record ids.
+    /// A table of named records (names are case-insensitive).
     /// </summary>
-    public abstract class SymbolTable : DBObject, IEnumerable
+    public abstract class SymbolTable : DBObject
     {
         private readonly List<SymbolTableRecord> _records = new List<SymbolTableRecord>();
 
         public bool Has(string name) => Find(name) != null;
-        public bool Has(ObjectId id) => !id.IsNull && _records.Contains(id.Object) && !id.IsErased;
 
         public ObjectId this[string name] => Find(name)?.ObjectId ?? throw new InvalidOperationException("eKeyNotFound");
 
@@ -488,8 +434,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _records.FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
         internal override void RemoveChild(DBObject child) => _records.Remove((SymbolTableRecord)child);
-
-        public IEnumerator GetEnumerator() => _records.Where(r => !r.IsErased).Select(r => r.ObjectId).ToList().GetEnumerator();
     }
 
     public abstract class SymbolTableRecord : DBObject
@@ -536,9 +480,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
     }
 
     public sealed class RegAppTable : SymbolTable
@@ -576,8 +517,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class DatabaseSummaryInfoBuilder
     {
-        public DatabaseSummaryInfoBuilder() : this(new DatabaseSummaryInfo(new OrderedDictionary())) { }
-
         public DatabaseSummaryInfoBuilder(DatabaseSummaryInfo info)
         {
             CustomPropertyTable = DatabaseSummaryInfo.Copy(info.Custom);

@@ -4,19 +4,14 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus
     {
-        None = 5000,
-        Modeless = 5027,
         OK = 5100,
         Error = -5001,
-        Cancel = -5002,
-        Keyword = -5005,
-        Other = -5004
+        Cancel = -5002
     }
 
     public abstract class PromptOptions
@@ -41,34 +36,23 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
-
-        public double DefaultValue { get; set; }
-        public bool UseDefaultValue { get; set; }
-        public bool AllowNone { get; set; }
-        public bool AllowNegative { get; set; } = true;
-        public bool AllowZero { get; set; } = true;
     }
 
     public class PromptEntityOptions : PromptOptions
     {
-        internal readonly List<(Type Type, bool ExactMatch)> AllowedClasses = new List<(Type, bool)>();
-        internal string RejectMessage = string.Empty;
-
         public PromptEntityOptions(string message) : base(message) { }
 
-        public bool AllowNone { get; set; }
-
-        public void SetRejectMessage(string message) => RejectMessage = message;
-
-        public void AddAllowedClass(Type type, bool exactMatch) => AllowedClasses.Add((type, exactMatch));
+        /// <summary>
+        /// There are no allowed classes here, so no entity is rejected.
+        /// </summary>
+        public void SetRejectMessage(string message)
+        {
+        }
     }
 
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
-        public bool SingleOnly { get; set; }
-        public bool AllowDuplicates { get; set; }
     }
 
     public class PromptResult
@@ -101,7 +85,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint => ObjectId.IsNull ? Point3d.Origin : ((Entity)ObjectId.Object).Points.FirstOrDefault();
     }
 
     public class PromptSelectionResult
@@ -136,7 +119,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public int Count => _ids.Count;
-        public SelectedObject this[int index] => new SelectedObject(_ids[index]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
         public System.Collections.IEnumerator GetEnumerator() => _ids.Select(id => new SelectedObject(id)).GetEnumerator();
     }
@@ -161,8 +143,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
             }
         }
-
-        public TypedValue[] GetFilter() => _values;
 
         internal bool Matches(Entity entity) => _values.All(tv => tv.TypeCode switch
         {
@@ -189,19 +169,13 @@ namespace Autodesk.AutoCAD.EditorInput
             _document = document;
         }
 
-        public Document Document => _document;
-
         public void WriteMessage(string message) => _document.Write(message);
-
-        public void WriteMessage(string format, params object[] parameter) => _document.Write(string.Format(format, parameter));
 
         private string Ask(string message)
         {
             _document.Write(message);
             return _document.Input.ReadLine();
         }
-
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
 
         /// <summary>
         /// An empty answer gives the default where UseDefaultValue is set; without AllowSpaces the
@@ -231,11 +205,8 @@ namespace Autodesk.AutoCAD.EditorInput
             return new PromptResult(PromptStatus.OK, line);
         }
 
-        public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
-
         /// <summary>
-        /// A number; an empty answer gives the default (or None where AllowNone); anything else is
-        /// an Error.
+        /// A number; anything else is an Error.
         /// </summary>
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
@@ -244,16 +215,7 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 return new PromptDoubleResult(PromptStatus.Cancel, 0, string.Empty);
             }
-            if (line.Length == 0 && options.UseDefaultValue)
-            {
-                return new PromptDoubleResult(PromptStatus.OK, options.DefaultValue, line);
-            }
-            if (line.Length == 0 && options.AllowNone)
-            {
-                return new PromptDoubleResult(PromptStatus.None, 0, line);
-            }
-            if (!double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
-                || (!options.AllowNegative && value < 0) || (!options.AllowZero && value == 0))
+            if (!double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
             {
                 _document.Write("\nRequires a valid number.");
                 return new PromptDoubleResult(PromptStatus.Error, 0, line);
@@ -261,10 +223,8 @@ namespace Autodesk.AutoCAD.EditorInput
             return new PromptDoubleResult(PromptStatus.OK, value, line);
         }
 
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
-
         /// <summary>
-        /// A handle or `last`; an unknown handle, or an entity of a class not allowed, is an Error.
+        /// A handle or `last`; an unknown handle is an Error.
         /// </summary>
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
@@ -273,30 +233,16 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null, string.Empty);
             }
-            if (line.Length == 0 && options.AllowNone)
-            {
-                return new PromptEntityResult(PromptStatus.None, ObjectId.Null, line);
-            }
             var ids = Pick(line);
             if (ids.Count != 1)
             {
                 _document.Write("\nNothing selected.");
                 return new PromptEntityResult(PromptStatus.Error, ObjectId.Null, line);
             }
-            var type = ids[0].Object.GetType();
-            if (options.AllowedClasses.Count > 0 && !options.AllowedClasses.Any(c => c.ExactMatch ? c.Type == type : c.Type.IsAssignableFrom(type)))
-            {
-                _document.Write(options.RejectMessage);
-                return new PromptEntityResult(PromptStatus.Error, ObjectId.Null, line);
-            }
             return new PromptEntityResult(PromptStatus.OK, ids[0], line);
         }
 
         public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-
-        public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(new PromptSelectionOptions(), filter);
-
-        public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
 
         /// <summary>
         /// One line: `all`, `last` or handles separated by spaces, kept where they match the

@@ -26,12 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public ObjectId LayerId
-        {
-            get => Database == null ? ObjectId.Null : ((LayerTable)Database.LayerTableId.Object)[_layer];
-            set => Layer = ((LayerTableRecord)value.Object).Name;
-        }
-
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 
         public short ColorIndex
@@ -39,8 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => Color.ColorIndex;
             set => Color = Color.FromColorIndex(ColorMethod.ByAci, value);
         }
-
-        public bool Visible { get; set; } = true;
 
         /// <summary>
         /// The box of the points the entity keeps; an entity without points has no extents.
@@ -89,45 +81,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var v = p.GetAsVector();
             return new Point3d(v.DotProduct(ax), v.DotProduct(ay), v.DotProduct(n));
         }
-
-        /// <summary>
-        /// Area of a planar loop (Newell's method).
-        /// </summary>
-        internal static double LoopArea(IList<Point3d> pts)
-        {
-            var sum = new Vector3d();
-            for (int i = 0; i < pts.Count; i++)
-            {
-                sum += pts[i].GetAsVector().CrossProduct(pts[(i + 1) % pts.Count].GetAsVector());
-            }
-            return sum.Length / 2;
-        }
     }
 
     public abstract class Curve : Entity
     {
-        public virtual Point3d StartPoint
-        {
-            get => Points.First();
-            set => throw new InvalidOperationException("eNotApplicable");
-        }
-
-        public virtual Point3d EndPoint
-        {
-            get => Closed ? StartPoint : Points.Last();
-            set => throw new InvalidOperationException("eNotApplicable");
-        }
+        public virtual Point3d StartPoint => Points.First();
 
         public virtual bool Closed
         {
             get => false;
             set => throw new InvalidOperationException("eNotApplicable");
         }
-
-        /// <summary>
-        /// The area inside a closed curve (straight segments between its points).
-        /// </summary>
-        public virtual double Area => Closed ? LoopArea(Points.ToList()) : 0;
 
         /// <summary>
         /// The points a region made from this curve keeps, and a sweep path follows.
@@ -139,11 +103,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>
     /// Lightweight polyline (LWPOLYLINE): 2D vertices in the plane of Normal at Elevation.
-    /// Bulges and widths are kept as given; segments are taken as straight.
+    /// Bulges and widths are not kept; segments are taken as straight.
     /// </summary>
     public class Polyline : Curve
     {
-        private readonly List<(Point2d Point, double Bulge, double StartWidth, double EndWidth)> _vertices = new List<(Point2d, double, double, double)>();
+        private readonly List<Point2d> _vertices = new List<Point2d>();
         private bool _closed;
 
         internal override string DxfName => "LWPOLYLINE";
@@ -159,31 +123,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
-            _vertices.Insert(index, (pt, bulge, startWidth, endWidth));
+            _vertices.Insert(index, pt);
         }
 
-        public void RemoveVertexAt(int index) => _vertices.RemoveAt(index);
-        public Point2d GetPoint2dAt(int index) => _vertices[index].Point;
-        public Point3d GetPoint3dAt(int index) => FromOcs(Normal, _vertices[index].Point.X, _vertices[index].Point.Y, Elevation);
-        public double GetBulgeAt(int index) => _vertices[index].Bulge;
+        public Point2d GetPoint2dAt(int index) => _vertices[index];
+        public Point3d GetPoint3dAt(int index) => FromOcs(Normal, _vertices[index].X, _vertices[index].Y, Elevation);
 
-        public override Point3d StartPoint
-        {
-            get => GetPoint3dAt(0);
-            set => SetPoint(0, value);
-        }
-
-        public override Point3d EndPoint
-        {
-            get => GetPoint3dAt(_closed ? 0 : _vertices.Count - 1);
-            set => SetPoint(_vertices.Count - 1, value);
-        }
-
-        private void SetPoint(int index, Point3d p)
-        {
-            var o = ToOcs(Normal, p);
-            _vertices[index] = (new Point2d(o.X, o.Y), _vertices[index].Bulge, _vertices[index].StartWidth, _vertices[index].EndWidth);
-        }
+        public override Point3d StartPoint => GetPoint3dAt(0);
 
         internal override IEnumerable<Point3d> Points => Enumerable.Range(0, _vertices.Count).Select(GetPoint3dAt);
         internal override Vector3d PlaneNormal => Normal;
@@ -195,7 +141,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i < pts.Count; i++)
             {
                 var o = ToOcs(Normal, pts[i]);
-                _vertices[i] = (new Point2d(o.X, o.Y), _vertices[i].Bulge, _vertices[i].StartWidth, _vertices[i].EndWidth);
+                _vertices[i] = new Point2d(o.X, o.Y);
                 Elevation = o.Z;
             }
             if (pts.Count == 0)
@@ -207,9 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum Poly3dType
     {
-        SimplePoly = 0,
-        QuadSplinePoly = 1,
-        CubicSplinePoly = 2
+        SimplePoly = 0
     }
 
     /// <summary>
@@ -220,23 +164,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<Point3d> _vertices = new List<Point3d>();
         private bool _closed;
 
-        public Polyline3d() { }
-
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
-            PolyType = type;
             _vertices.AddRange(vertices);
             _closed = closed;
         }
 
         internal override string DxfName => "POLYLINE";
-        public Poly3dType PolyType { get; set; }
-
-        public override bool Closed
-        {
-            get => _closed;
-            set => _closed = value;
-        }
+        public override bool Closed => _closed;
 
         internal override IEnumerable<Point3d> Points => _vertices;
 
@@ -266,28 +201,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d _start, _end;
 
-        public Line() { }
-
         public Line(Point3d pointer1, Point3d pointer2)
         {
             _start = pointer1;
             _end = pointer2;
         }
 
-        public override Point3d StartPoint
-        {
-            get => _start;
-            set => _start = value;
-        }
-
-        public override Point3d EndPoint
-        {
-            get => _end;
-            set => _end = value;
-        }
-
-        public Vector3d Delta => _end - _start;
-        public double Length => Delta.Length;
+        public override Point3d StartPoint => _start;
         internal override IEnumerable<Point3d> Points => new[] { _start, _end };
 
         internal override void Transform(Matrix3d m)
@@ -304,8 +224,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private const int Segments = 32;
 
-        public Circle() { }
-
         public Circle(Point3d center, Vector3d normal, double radius)
         {
             Center = center;
@@ -317,14 +235,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
 
-        public override bool Closed
-        {
-            get => true;
-            set => throw new InvalidOperationException("eNotApplicable");
-        }
-
-        public override double Area => Math.PI * Radius * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
+        public override bool Closed => true;
         public override Point3d StartPoint => Center + Geo.OcsXAxis(Normal) * Radius;
         internal override Vector3d PlaneNormal => Normal;
 
@@ -359,7 +270,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Point3d> Boundary = new List<Point3d>();
 
         public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
-        public double Area => LoopArea(Boundary);
 
         /// <summary>
         /// One region per closed curve of the collection; open curves make none.
@@ -438,9 +348,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>
     /// A polyface mesh (POLYLINE): its vertices and face records are sub-objects, appended once the
-    /// mesh is in a database; it enumerates their ids.
+    /// mesh is in a database.
     /// </summary>
-    public class PolyFaceMesh : Entity, System.Collections.IEnumerable
+    public class PolyFaceMesh : Entity
     {
         private readonly List<DBObject> _children = new List<DBObject>();
 
@@ -483,14 +393,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 v.Position = v.Position.TransformBy(m);
             }
         }
-
-        public System.Collections.IEnumerator GetEnumerator() => _children.Select(c => c.ObjectId).ToList().GetEnumerator();
     }
 
     public class PolyFaceMeshVertex : Entity
     {
-        public PolyFaceMeshVertex() { }
-
         public PolyFaceMeshVertex(Point3d position)
         {
             Position = position;
@@ -510,8 +416,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly short[] _indices = new short[4];
 
-        public FaceRecord() { }
-
         public FaceRecord(short vertex0, short vertex1, short vertex2, short vertex3)
         {
             _indices[0] = vertex0;
@@ -522,7 +426,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "VERTEX";
         public short GetVertexAt(short index) => _indices[index];
-        public void SetVertexAt(short index, short value) => _indices[index] = value;
         internal override IEnumerable<Point3d> Points => Enumerable.Empty<Point3d>();
 
         internal override void Transform(Matrix3d m)
@@ -532,24 +435,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum HatchPatternType
     {
-        UserDefined = 0,
-        PreDefined = 1,
-        CustomDefined = 2
+        PreDefined = 1
     }
 
     [Flags]
     public enum HatchLoopTypes
     {
-        Default = 0,
-        External = 1,
-        Polyline = 2,
-        Derived = 4,
-        Textbox = 8,
-        Outermost = 16,
-        NotClosed = 32,
-        SelfIntersecting = 64,
-        TextIsland = 128,
-        Duplicate = 256
+        Outermost = 16
     }
 
     /// <summary>
@@ -561,16 +453,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "HATCH";
         public string PatternName { get; private set; } = string.Empty;
-        public HatchPatternType PatternType { get; private set; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool Associative { get; set; }
-        public int NumberOfLoops => _loops.Count;
-        public double Area => _loops.Sum(l => LoopArea(l));
 
         public void SetHatchPattern(HatchPatternType patternType, string patternName)
         {
-            PatternType = patternType;
             PatternName = patternName;
         }
 
@@ -622,14 +510,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum AttachmentPoint
     {
         TopLeft = 1,
-        TopCenter = 2,
-        TopRight = 3,
-        MiddleLeft = 4,
-        MiddleCenter = 5,
-        MiddleRight = 6,
-        BottomLeft = 7,
-        BottomCenter = 8,
-        BottomRight = 9
+        MiddleCenter = 5
     }
 
     /// <summary>
@@ -640,9 +521,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "MTEXT";
         public Point3d Location { get; set; }
         public string Contents { get; set; } = string.Empty;
-        public string Text => Contents;
         public double TextHeight { get; set; } = 2.5;
-        public double Width { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         internal override IEnumerable<Point3d> Points => new[] { Location };
@@ -655,37 +534,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>
-    /// An insert (INSERT) of a block at Position, transformed by BlockTransform.
+    /// An insert (INSERT); the project only reads and writes its XData, so it keeps no points.
     /// </summary>
     public class BlockReference : Entity
     {
-        public BlockReference(Point3d position, ObjectId blockTableRecord)
-        {
-            BlockTableRecord = blockTableRecord;
-            BlockTransform = Matrix3d.Displacement(position.GetAsVector());
-        }
-
         internal override string DxfName => "INSERT";
-        public ObjectId BlockTableRecord { get; set; }
-        public Matrix3d BlockTransform { get; set; }
-        public string Name => (BlockTableRecord.Object as BlockTableRecord)?.Name ?? string.Empty;
+        internal override IEnumerable<Point3d> Points => Enumerable.Empty<Point3d>();
 
-        public Point3d Position
+        internal override void Transform(Matrix3d m)
         {
-            get => Point3d.Origin.TransformBy(BlockTransform);
-            set => BlockTransform = Matrix3d.Displacement(value - Position) * BlockTransform;
         }
-
-        internal override IEnumerable<Point3d> Points
-        {
-            get
-            {
-                var block = BlockTableRecord.Object as BlockTableRecord;
-                var pts = block == null ? Enumerable.Empty<Point3d>() : block.Entities.SelectMany(e => e.Points);
-                return pts.Select(p => p.TransformBy(BlockTransform)).DefaultIfEmpty(Position);
-            }
-        }
-
-        internal override void Transform(Matrix3d m) => BlockTransform = m * BlockTransform;
     }
 }

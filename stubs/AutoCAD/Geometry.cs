@@ -33,31 +33,12 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Length => Math.Sqrt(X * X + Y * Y);
-        public double Angle => Math.Atan2(Y, X) < 0 ? Math.Atan2(Y, X) + 2 * Math.PI : Math.Atan2(Y, X);
-        public static Vector2d XAxis => new Vector2d(1, 0);
-        public static Vector2d YAxis => new Vector2d(0, 1);
 
-        public Vector2d GetNormal() => Length == 0 ? this : this / Length;
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
-        public Vector2d Negate() => new Vector2d(-X, -Y);
-        public Vector2d TransformBy(Matrix2d m) => new Vector2d(m[0, 0] * X + m[0, 1] * Y, m[1, 0] * X + m[1, 1] * Y);
-        public bool IsEqualTo(Vector2d v) => IsEqualTo(v, Tolerance.Global);
-        public bool IsEqualTo(Vector2d v, Tolerance tol) => (this - v).Length <= tol.EqualVector;
-        public double[] ToArray() => new[] { X, Y };
 
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => a.Negate();
-        public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
-        public static Vector2d operator *(double s, Vector2d a) => a * s;
-        public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
-        public static bool operator ==(Vector2d a, Vector2d b) => a.Equals(b);
-        public static bool operator !=(Vector2d a, Vector2d b) => !a.Equals(b);
         public bool Equals(Vector2d o) => X == o.X && Y == o.Y;
         public override bool Equals(object obj) => obj is Vector2d o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => Geo.Format(X, Y);
     }
 
     public readonly struct Point2d : IEquatable<Point2d>
@@ -70,26 +51,16 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
 
         public Vector2d GetVectorTo(Point2d p) => p - this;
         public double GetDistanceTo(Point2d p) => (p - this).Length;
         public Point2d TransformBy(Matrix2d m) => new Point2d(m[0, 0] * X + m[0, 1] * Y + m[0, 2], m[1, 0] * X + m[1, 1] * Y + m[1, 2]);
-        public Point2d Add(Vector2d v) => this + v;
-        public Point2d Subtract(Vector2d v) => this - v;
-        public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
-        public double[] ToArray() => new[] { X, Y };
 
-        public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
         public bool Equals(Point2d o) => X == o.X && Y == o.Y;
         public override bool Equals(object obj) => obj is Point2d o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => Geo.Format(X, Y);
     }
 
     public readonly struct Vector3d : IEquatable<Vector3d>
@@ -100,8 +71,6 @@ namespace Autodesk.AutoCAD.Geometry
             Y = y;
             Z = z;
         }
-
-        public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
 
         public double X { get; }
         public double Y { get; }
@@ -115,38 +84,20 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetNormal() => Length == 0 ? this : this / Length;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public double GetAngleTo(Vector3d v) => Math.Acos(Math.Max(-1, Math.Min(1, GetNormal().DotProduct(v.GetNormal()))));
-        public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
-        public bool IsParallelTo(Vector3d v) => GetNormal().CrossProduct(v.GetNormal()).Length <= Tolerance.Global.EqualVector;
-
-        /// <summary>
-        /// A unit vector perpendicular to this one (the arbitrary-axis choice of the X axis).
-        /// </summary>
-        public Vector3d GetPerpendicularVector() => Geo.OcsXAxis(GetNormal());
 
         public Vector3d TransformBy(Matrix3d m) => new Vector3d(
             m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z,
             m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z,
             m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
 
-        public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
-        public bool IsEqualTo(Vector3d v, Tolerance tol) => (this - v).Length <= tol.EqualVector;
-        public double[] ToArray() => new[] { X, Y, Z };
-
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => a.Negate();
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3d operator *(double s, Vector3d a) => a * s;
-        public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-        public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
         public bool Equals(Vector3d o) => X == o.X && Y == o.Y && Z == o.Z;
         public override bool Equals(object obj) => obj is Vector3d o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-        public override string ToString() => Geo.Format(X, Y, Z);
     }
 
     public readonly struct Point3d : IEquatable<Point3d>
@@ -158,8 +109,6 @@ namespace Autodesk.AutoCAD.Geometry
             Z = z;
         }
 
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -167,10 +116,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Vector3d GetVectorTo(Point3d p) => p - this;
         public double DistanceTo(Point3d p) => (p - this).Length;
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
-        public Point3d MultiplyBy(double s) => new Point3d(X * s, Y * s, Z * s);
-        public Point3d DivideBy(double s) => new Point3d(X / s, Y / s, Z / s);
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
 
         public Point3d TransformBy(Matrix3d m) => new Point3d(
@@ -178,19 +123,10 @@ namespace Autodesk.AutoCAD.Geometry
             m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z + m[1, 3],
             m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z + m[2, 3]);
 
-        public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance tol) => DistanceTo(p) <= tol.EqualPoint;
-        public double[] ToArray() => new[] { X, Y, Z };
 
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator *(Point3d p, double s) => p.MultiplyBy(s);
-        public static Point3d operator *(double s, Point3d p) => p.MultiplyBy(s);
-        public static Point3d operator *(Matrix3d m, Point3d p) => p.TransformBy(m);
-        public static Point3d operator /(Point3d p, double s) => p.DivideBy(s);
-        public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
-        public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
         public bool Equals(Point3d o) => X == o.X && Y == o.Y && Z == o.Z;
         public override bool Equals(object obj) => obj is Point3d o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -214,35 +150,8 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public double this[int row, int column] => _m == null ? (row == column ? 1 : 0) : _m[row * 3 + column];
-        public static Matrix2d Identity => new Matrix2d(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 });
 
         public static Matrix2d Displacement(Vector2d v) => new Matrix2d(new double[] { 1, 0, v.X, 0, 1, v.Y, 0, 0, 1 });
-
-        public static Matrix2d Rotation(double angle, Point2d center)
-        {
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            return new Matrix2d(new double[] { c, -s, center.X - c * center.X + s * center.Y, s, c, center.Y - s * center.X - c * center.Y, 0, 0, 1 });
-        }
-
-        public double[] ToArray()
-        {
-            var a = new double[9];
-            for (int i = 0; i < 9; i++)
-            {
-                a[i] = this[i / 3, i % 3];
-            }
-            return a;
-        }
-
-        public static Matrix2d operator *(Matrix2d a, Matrix2d b)
-        {
-            var r = new double[9];
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    for (int k = 0; k < 3; k++)
-                        r[i * 3 + j] += a[i, k] * b[k, j];
-            return new Matrix2d(r);
-        }
     }
 
     /// <summary>
@@ -264,31 +173,9 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double this[int row, int column] => _m == null ? (row == column ? 1 : 0) : _m[row * 4 + column];
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
 
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double scale, Point3d center) =>
-            new Matrix3d(new double[] { scale, 0, 0, center.X * (1 - scale), 0, scale, 0, center.Y * (1 - scale), 0, 0, scale, center.Z * (1 - scale), 0, 0, 0, 1 });
-
-        /// <summary>
-        /// Rotation by angle (radians, right-handed) about axis through center.
-        /// </summary>
-        public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
-        {
-            var u = axis.GetNormal();
-            double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
-            var r = new double[]
-            {
-                t * u.X * u.X + c, t * u.X * u.Y - s * u.Z, t * u.X * u.Z + s * u.Y, 0,
-                t * u.X * u.Y + s * u.Z, t * u.Y * u.Y + c, t * u.Y * u.Z - s * u.X, 0,
-                t * u.X * u.Z - s * u.Y, t * u.Y * u.Z + s * u.X, t * u.Z * u.Z + c, 0,
-                0, 0, 0, 1
-            };
-            var rot = new Matrix3d(r);
-            return Displacement(center.GetAsVector()) * rot * Displacement(-center.GetAsVector());
-        }
 
         /// <summary>
         /// The matrix mapping the "from" coordinate system onto the "to" one.
@@ -311,9 +198,6 @@ namespace Autodesk.AutoCAD.Geometry
             }
             return a;
         }
-
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
 
         /// <summary>
         /// Gauss-Jordan inverse; a singular matrix throws.
@@ -358,10 +242,9 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(inv);
         }
 
-        public bool IsEqualTo(Matrix3d m) => IsEqualTo(m, Tolerance.Global);
-
-        public bool IsEqualTo(Matrix3d m, Tolerance tol)
+        public bool IsEqualTo(Matrix3d m)
         {
+            var tol = Tolerance.Global;
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++)
                     if (Math.Abs(this[i, j] - m[i, j]) > (j == 3 ? tol.EqualPoint : tol.EqualVector))
@@ -377,12 +260,6 @@ namespace Autodesk.AutoCAD.Geometry
                     for (int k = 0; k < 4; k++)
                         r[i * 4 + j] += a[i, k] * b[k, j];
             return new Matrix3d(r);
-        }
-
-        public override string ToString()
-        {
-            var a = ToArray();
-            return "(" + string.Join(",", Enumerable.Range(0, 4).Select(i => Geo.Format(a[i * 4], a[i * 4 + 1], a[i * 4 + 2], a[i * 4 + 3]))) + ")";
         }
     }
 
@@ -400,13 +277,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private bool _set;
 
-        public Extents3d(Point3d min, Point3d max)
-        {
-            MinPoint = min;
-            MaxPoint = max;
-            _set = true;
-        }
-
         public Point3d MinPoint { get; private set; }
         public Point3d MaxPoint { get; private set; }
 
@@ -421,14 +291,6 @@ namespace Autodesk.AutoCAD.Geometry
             MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
-
-        public void AddExtents(Extents3d e)
-        {
-            AddPoint(e.MinPoint);
-            AddPoint(e.MaxPoint);
-        }
-
-        public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }
 
     internal static class Geo

@@ -41,26 +41,21 @@ namespace Autodesk.Windows
 
     public enum RibbonItemSize
     {
-        Standard = 0,
         Large = 1
     }
 
     public class RibbonItem
     {
-        public string Id { get; set; }
-        public string Name { get; set; }
         public string Text { get; set; }
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
         public RibbonItemSize Size { get; set; }
         public object ToolTip { get; set; }
-        public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }
 
     public class RibbonRowPanel : RibbonItem
     {
-        public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
     }
 
     public class RibbonSeparator : RibbonItem

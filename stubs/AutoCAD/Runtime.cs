@@ -8,26 +8,7 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
-        Redraw = 4,
-        NoPerspective = 8,
-        NoMultiple = 16,
-        NoTileMode = 32,
-        NoPaperSpace = 64,
-        NoOem = 256,
-        Undefined = 512,
-        InProgress = 1024,
-        Defun = 2048,
-        NoNewStack = 65536,
-        NoInternalLock = 131072,
-        DocReadLock = 524288,
-        DocExclusiveLock = 1048576,
-        Session = 2097152,
-        Interruptible = 4194304,
-        NoHistory = 8388608,
-        NoUndoMarker = 16777216,
-        NoBlockEditor = 33554432
+        Session = 2097152
     }
 
     /// <summary>
@@ -41,11 +22,9 @@ namespace Autodesk.AutoCAD.Runtime
         public CommandMethodAttribute(string globalName, CommandFlags flags)
         {
             GlobalName = globalName;
-            Flags = flags;
         }
 
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     /// <summary>
@@ -60,7 +39,7 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>
     /// A progress meter on the active document's command line: writes its start and its end.
     /// </summary>
-    public class ProgressMeter : IDisposable
+    public class ProgressMeter
     {
         private string _message = string.Empty;
         private int _limit;
@@ -81,9 +60,5 @@ namespace Autodesk.AutoCAD.Runtime
         public void Stop() => Write($"\n{_message} done ({Position}/{_limit}).");
 
         private static void Write(string text) => Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(text);
-
-        public void Dispose()
-        {
-        }
     }
 }
