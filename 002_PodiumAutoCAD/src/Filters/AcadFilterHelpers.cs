@@ -9,7 +9,8 @@ namespace Podium_AutoCAD.Filters
     public class AcadFilterHelpers
     {
         /// <summary>
-        /// Only 3D solids in model space carrying PODIUM_DATA XData count; other entities and
+        /// The entities that generation draws (3D solids, polyface meshes and 3D polylines) in model
+        /// space carrying PODIUM_DATA XData count; other entities, such as plan hatches, and other
         /// spaces are ignored, and duplicate ids collapse in the set.
         /// </summary>
         public static HashSet<string> GetExistingElementIds(Database db)
@@ -20,10 +21,10 @@ namespace Podium_AutoCAD.Filters
                 BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
                 foreach (ObjectId entId in (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead))
                 {
-                    if (tr.GetObject(entId, OpenMode.ForRead) is Entity ent && ent is Solid3d solid3d)
+                    if (tr.GetObject(entId, OpenMode.ForRead) is Entity ent && (ent is Solid3d || ent is PolyFaceMesh || ent is Polyline3d))
                     {
                         // Check for the custom XData
-                        ResultBuffer rbPodium = solid3d.GetXDataForApplication("PODIUM_DATA");
+                        ResultBuffer rbPodium = ent.GetXDataForApplication("PODIUM_DATA");
                         if (rbPodium != null)
                         {
                             // Extract the element ID from the XData
