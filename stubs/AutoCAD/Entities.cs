@@ -62,6 +62,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal abstract void Transform(Matrix3d m);
 
+        internal static void TransformPoints(List<Point3d> points, Matrix3d m)
+        {
+            for (int i = 0; i < points.Count; i++)
+            {
+                points[i] = points[i].TransformBy(m);
+            }
+        }
+
         /// <summary>
         /// A point in the plane of the given normal from its object coordinates (x, y, elevation).
         /// </summary>
@@ -190,10 +198,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void Transform(Matrix3d m)
         {
-            for (int i = 0; i < _vertices.Count; i++)
-            {
-                _vertices[i] = _vertices[i].TransformBy(m);
-            }
+            TransformPoints(_vertices, m);
         }
     }
 
@@ -293,10 +298,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void Transform(Matrix3d m)
         {
-            for (int i = 0; i < Boundary.Count; i++)
-            {
-                Boundary[i] = Boundary[i].TransformBy(m);
-            }
+            TransformPoints(Boundary, m);
             Normal = Normal.TransformBy(m).GetNormal();
         }
     }
@@ -339,10 +341,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void Transform(Matrix3d m)
         {
-            for (int i = 0; i < _points.Count; i++)
-            {
-                _points[i] = _points[i].TransformBy(m);
-            }
+            TransformPoints(_points, m);
         }
     }
 
@@ -496,10 +495,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var loop in _loops)
             {
-                for (int i = 0; i < loop.Count; i++)
-                {
-                    loop[i] = loop[i].TransformBy(m);
-                }
+                TransformPoints(loop, m);
             }
             var origin = FromOcs(Normal, 0, 0, Elevation).TransformBy(m);
             Normal = Normal.TransformBy(m).GetNormal();

@@ -48,6 +48,13 @@ namespace Podium.Tests.Plugin
             return output.ToString();
         }
 
+        /// <summary>The active drawing's model space, opened in the transaction.</summary>
+        public static BlockTableRecord ModelSpace(Transaction tr, OpenMode mode)
+        {
+            var bt = (BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForRead);
+            return (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], mode);
+        }
+
         /// <summary>Signs in as the n-th user of the server stand-in's users.json.</summary>
         public static void SignIn(int user = 0)
         {

@@ -98,8 +98,7 @@ namespace Podium.Tests.Plugin
         public static List<(string Id, Entity Entity)> Tagged()
         {
             using var tr = Acad.Db.TransactionManager.StartTransaction();
-            var bt = (BlockTable)tr.GetObject(Acad.Db.BlockTableId, OpenMode.ForRead);
-            return ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead)).Cast<ObjectId>()
+            return Acad.ModelSpace(tr, OpenMode.ForRead).Cast<ObjectId>()
                 .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
                 .Select(e => (Id: e.GetXDataForApplication("PODIUM_DATA") is ResultBuffer rb ? AcadFilterHelpers.ExtractElementIdFromXData(rb) : null, Entity: e))
                 .Where(d => d.Id != null)

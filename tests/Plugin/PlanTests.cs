@@ -49,7 +49,7 @@ namespace Podium.Tests.Plugin
             using (var tr = Acad.Db.TransactionManager.StartTransaction())
             {
                 var hatch = new Hatch();
-                plain = ModelSpace(tr, OpenMode.ForWrite).AppendEntity(hatch);
+                plain = Acad.ModelSpace(tr, OpenMode.ForWrite).AppendEntity(hatch);
                 tr.AddNewlyCreatedDBObject(hatch, true);
                 tr.Commit();
             }
@@ -78,13 +78,7 @@ namespace Podium.Tests.Plugin
         private static List<MText> Labels()
         {
             using var tr = Acad.Db.TransactionManager.StartTransaction();
-            return ModelSpace(tr, OpenMode.ForRead).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<MText>().ToList();
-        }
-
-        private static BlockTableRecord ModelSpace(Transaction tr, OpenMode mode)
-        {
-            var bt = (BlockTable)tr.GetObject(Acad.Db.BlockTableId, OpenMode.ForRead);
-            return (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], mode);
+            return Acad.ModelSpace(tr, OpenMode.ForRead).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<MText>().ToList();
         }
     }
 }

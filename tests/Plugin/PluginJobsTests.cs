@@ -243,9 +243,7 @@ namespace Podium.Tests.Plugin
                 apps.Add(app);
                 tr.AddNewlyCreatedDBObject(app, true);
             }
-            var blocks = (BlockTable)tr.GetObject(Acad.Db.BlockTableId, OpenMode.ForRead);
-            var modelSpace = (BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-            var id = modelSpace.AppendEntity(entity);
+            var id = Acad.ModelSpace(tr, OpenMode.ForWrite).AppendEntity(entity);
             tr.AddNewlyCreatedDBObject(entity, true);
             if (elementId != null)
             {
@@ -268,8 +266,7 @@ namespace Podium.Tests.Plugin
                 polyline.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
             }
             polyline.Closed = true;
-            var blocks = (BlockTable)tr.GetObject(Acad.Db.BlockTableId, OpenMode.ForRead);
-            ((BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite)).AppendEntity(polyline);
+            Acad.ModelSpace(tr, OpenMode.ForWrite).AppendEntity(polyline);
             tr.AddNewlyCreatedDBObject(polyline, true);
             tr.Commit();
         }
