@@ -82,15 +82,17 @@ namespace Podium.Tests.Shared
         }
 
         [Fact]
-        public void ConfigurationKeepsEveryFieldAndDefaultsWhenMissing()
+        public void ConfigurationKeepsEveryFieldButThePasswordAndDefaultsWhenMissing()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "config.json");
-            new AppConfig { PodiumUrl = "https://x.app.tenanthub.example", UserEmail = "a@b.example", UserPassword = "pw", RememberMe = true }.SaveToFile(path);
+            new AppConfig { PodiumUrl = "https://x.app.tenanthub.example", UserEmail = "a@b.example", UserPassword = "Secret-pw", RememberMe = true }.SaveToFile(path);
+            new Podium_AutoCAD.Config.AppConfig { UserPassword = "Secret-pw" }.Save(path + ".plugin");
 
             var loaded = AppConfig.LoadFromFile(path);
             var missing = AppConfig.LoadFromFile(path + ".missing");
 
-            Assert.Equal(("https://x.app.tenanthub.example", "a@b.example", "pw", true), (loaded.PodiumUrl, loaded.UserEmail, loaded.UserPassword, loaded.RememberMe));
+            Assert.Equal(("https://x.app.tenanthub.example", "a@b.example", "", true), (loaded.PodiumUrl, loaded.UserEmail, loaded.UserPassword, loaded.RememberMe));
+            Assert.DoesNotContain("Secret-pw", File.ReadAllText(path) + File.ReadAllText(path + ".plugin"));
             Assert.Equal(("https://demo.app-qa.tenanthub.example", "", "", false), (missing.PodiumUrl, missing.UserEmail, missing.UserPassword, missing.RememberMe));
         }
 

@@ -21,6 +21,11 @@ namespace Podium.Shared.Config
         public bool RememberMe { get; set; } = false;
 
         /// <summary>
+        /// The password is read from JSON but never written back to it.
+        /// </summary>
+        public bool ShouldSerializeUserPassword() => false;
+
+        /// <summary>
         /// Deserializes a configuration object from its JSON representation.
         /// </summary>
         /// <param name="json">The JSON string to parse.</param>
@@ -49,8 +54,8 @@ namespace Podium.Shared.Config
         }
 
         /// <summary>
-        /// Serializes this configuration to a file using JSON format, ensuring the
-        /// destination directory exists.
+        /// Serializes this configuration, without the password, to a file using JSON format,
+        /// ensuring the destination directory exists.
         /// </summary>
         /// <param name="configPath">Full path where the configuration file should be written.</param>
         public void SaveToFile(string configPath)

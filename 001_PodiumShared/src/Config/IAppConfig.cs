@@ -10,7 +10,7 @@ namespace Podium.Shared.Config
         string PodiumUrl { get; set; }
         /// <summary>Cached email used for authentication.</summary>
         string UserEmail { get; set; }
-        /// <summary>Cached password (plain text).</summary>
+        /// <summary>Cached password (plain text, in memory only: saving leaves it out).</summary>
         string UserPassword { get; set; }
         /// <summary>Whether the system should remember credentials between sessions.</summary>
         bool RememberMe { get; set; }

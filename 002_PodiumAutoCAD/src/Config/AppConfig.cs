@@ -23,6 +23,11 @@ namespace Podium_AutoCAD.Config
         public bool RememberMe { get; set; }
 
         /// <summary>
+        /// The password is read from JSON but never written back to it.
+        /// </summary>
+        public bool ShouldSerializeUserPassword() => false;
+
+        /// <summary>
         /// Never returns null: tries the embedded resource, then Config/config.json, then
         /// config.json beside the assembly, and otherwise defaults.
         /// </summary>
@@ -117,8 +122,8 @@ namespace Podium_AutoCAD.Config
         }
         
         /// <summary>
-        /// Creates the target folder first, since WriteAllText fails when the folder does not
-        /// exist.
+        /// Writes the settings without the password; creates the target folder first, since
+        /// WriteAllText fails when the folder does not exist.
         /// </summary>
         public void Save(string path)
         {

@@ -44,7 +44,7 @@ public class PodiumAuthService : IAuthService
 
         try
         {
-            var client = new RestClient(new RestClientOptions(
+            using var client = new RestClient(new RestClientOptions(
                 (Environment.GetEnvironmentVariable("PODIUM_IDENTITY_TOOLKIT_URL") ?? "https://www.googleapis.com/identitytoolkit/v3/relyingparty/verifyPassword") +
                 $"?key={_tenantInfo.FirebaseApiKey}")
             {

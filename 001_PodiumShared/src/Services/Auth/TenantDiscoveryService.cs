@@ -49,7 +49,7 @@ public static class TenantDiscoveryService
 			if (options.Proxy != null)
 				options.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
-			var client = new RestClient(options);
+			using var client = new RestClient(options);
 
 			var request = new RestRequest("/api/checker", Method.Get)
 				.AddHeader("Referer", $"{baseUrl}/")
