@@ -321,7 +321,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
+
+        /// <summary>
+        /// An entity on a locked layer opens for write only when forceOpenOnLockedLayer is set.
+        /// </summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (_ended)
             {
@@ -334,6 +339,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.IsErased && !openErased)
             {
                 throw new InvalidOperationException("eWasErased");
+            }
+            if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && id.Object is Entity entity
+                && ((LayerTableRecord)((LayerTable)_database.LayerTableId.Object)[entity.Layer].Object).IsLocked)
+            {
+                throw new InvalidOperationException("eOnLockedLayer");
             }
             return id.Object;
         }
@@ -480,6 +490,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
+
+        public bool IsLocked { get; set; }
     }
 
     public sealed class RegAppTable : SymbolTable

@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>
     /// A progress meter on the active document's command line: writes its start and its end.
     /// </summary>
-    public class ProgressMeter
+    public class ProgressMeter : IDisposable
     {
         private string _message = string.Empty;
         private int _limit;
@@ -58,6 +58,13 @@ namespace Autodesk.AutoCAD.Runtime
         public void MeterProgress() => Position++;
 
         public void Stop() => Write($"\n{_message} done ({Position}/{_limit}).");
+
+        /// <summary>
+        /// Nothing native to release here.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         private static void Write(string text) => Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(text);
     }

@@ -58,6 +58,7 @@ namespace Podium.Tests.Plugin
             var mesh = (PolyFaceMesh)drawn["rl-hex"];
             Assert.Equal((12, 14), ((int)mesh.NumVertices, (int)mesh.NumFaces));
             Assert.Equal(Color.FromRgb(255, 153, 102), drawn["rm-apt102"].Color);
+            Assert.Equal(Color.FromRgb(0, 204, 102), drawn["pl-escape"].Color);
 
             var xdata = Acad.Run(PodiumCommands.ReadPodiumXDataDirect, drawn["rm-apt102"].Handle.ToString());
             Assert.Contains("\n    PODIUM_DATA\n    elementId: rm-apt102\n    type: apartment\n    nature: spatial\n    name: Apartment 1.02\n    productVariant: PV-APT-1B\n", xdata);

@@ -142,6 +142,15 @@ namespace Podium.Tests.Plugin
             var solid = AddEntity(new Solid3d(), (string)withMetric["id"]);
             var mesh = AddEntity(new PolyFaceMesh(), (string)withoutMetric["id"]);
             var untagged = AddEntity(new Solid3d { ColorIndex = 3 }, null);
+            // An entity on a locked layer leaves the command running.
+            using (var layers = Acad.Db.TransactionManager.StartTransaction())
+            {
+                var layer = new LayerTableRecord { Name = "Locked", IsLocked = true };
+                ((LayerTable)layers.GetObject(Acad.Db.LayerTableId, OpenMode.ForWrite)).Add(layer);
+                layers.AddNewlyCreatedDBObject(layer, true);
+                layers.Commit();
+            }
+            AddEntity(new Line(Point3d.Origin, new Point3d(1, 1, 0)) { Layer = "Locked" }, null);
 
             Acad.Run(run);
 

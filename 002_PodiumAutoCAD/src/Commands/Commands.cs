@@ -238,7 +238,7 @@ namespace Podium_AutoCAD.Commands
                     ed.WriteMessage($"\n--- XData for Entity ID: {ent.ObjectId.Handle} ---");
 
                     // Read and display all XData attached to the entity
-                    var xdata = ent.XData;
+                    using var xdata = ent.XData;
                     // XData is null when the entity has none at all, so nothing is printed for any
                     // application.
                     if (xdata == null)

@@ -24,7 +24,7 @@ namespace Podium_AutoCAD.Filters
                     if (tr.GetObject(entId, OpenMode.ForRead) is Entity ent && (ent is Solid3d || ent is PolyFaceMesh || ent is Polyline3d))
                     {
                         // Check for the custom XData
-                        ResultBuffer rbPodium = ent.GetXDataForApplication("PODIUM_DATA");
+                        using ResultBuffer rbPodium = ent.GetXDataForApplication("PODIUM_DATA");
                         if (rbPodium != null)
                         {
                             // Extract the element ID from the XData

@@ -52,9 +52,8 @@ namespace Podium_AutoCAD.Filters
             string itemNature = item.Nature;
             string itemName = item.Name;
 
-            // Name is not checked for null here, so a spatial, structural or services item with a
-            // null Name reaches Regex.IsMatch, which throws on null input.
-            if (itemType == null || itemNature == null)
+            // As in the other filters, an item without a type, nature or name is dropped.
+            if (itemType == null || itemNature == null || itemName == null)
             {
                 return false;
             }
@@ -96,8 +95,7 @@ namespace Podium_AutoCAD.Filters
             string itemNature = item.Nature;
             string itemName = item.Name;
 
-            // Unlike SolidCreationFilter, a null Name rejects the item before the nature is looked
-            // at.
+            // A null Name rejects the item before the nature is looked at.
             if (itemType == null || itemNature == null || itemName == null)
             {
                 return false;
@@ -197,7 +195,7 @@ namespace Podium_AutoCAD.Filters
                 itemType.Equals("genericBuilding", StringComparison.OrdinalIgnoreCase) ||
                 itemType.Equals("site", StringComparison.OrdinalIgnoreCase) ||
                 itemType.Equals("genericPolygon", StringComparison.OrdinalIgnoreCase) ||
-                itemType.Equals("zone"))
+                itemType.Equals("zone", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -46,7 +46,7 @@ namespace Podium_AutoCAD.Json
             }
 
             // --- Initialize the progress meter ---
-            var elementProcessingProgress = new ProgressMeter();
+            using var elementProcessingProgress = new ProgressMeter();
 
 
             // Without an elements array the meter is created but never started, and the loop is
@@ -171,8 +171,8 @@ namespace Podium_AutoCAD.Json
                     }
                 }
             }
-            // Runs only when the caller enumerates to the end; a caller that stops early leaves
-            // the meter running.
+            // Runs only when the caller enumerates to the end; a caller that stops early, or a
+            // mapper that throws, skips it, but the meter is still disposed.
             elementProcessingProgress.Stop();
         }
 

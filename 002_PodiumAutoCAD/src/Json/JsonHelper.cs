@@ -56,7 +56,7 @@ namespace Podium_AutoCAD.Json
                 {
                     relAddressDefinedBy = relationships
                         .OfType<JObject>()
-                        .FirstOrDefault(r => (string)r["targetId"] == parentSourceId);
+                        .FirstOrDefault(r => (string)r["targetId"] == parentSourceId && (string)r["type"] == "isDecomposedBy");
                 }
             }
 

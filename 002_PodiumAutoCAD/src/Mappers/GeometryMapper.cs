@@ -32,9 +32,9 @@ namespace Podium_AutoCAD.Mappers
                 Type = element.SelectToken("type")?.Value<string>() ?? string.Empty,
                 Nature = element.SelectToken("nature")?.Value<string>() ?? string.Empty,
                 Name = element.SelectToken("name")?.Value<string>() ?? string.Empty,
-                ProductVariant = element.SelectToken("productVariant")?.Value<string>() ?? string.Empty,
+                ProductVariant = element.SelectToken("dynamicFacets.productVariantID")?.Value<string>() ?? string.Empty,
                 Coordinates = coordinates,
-                Color = element.SelectToken("geometry.primary.style.value.color")?.Value<string>() ?? string.Empty,
+                Color = element.SelectToken("geometry.primary.style.value.color") switch { JContainer color => ColorHelper.JTokenToHexString(color), var color => color?.Value<string>() ?? string.Empty },
                 ParentIds = parentIds,
                 PlacementDataList = placementDataList,
             };

@@ -197,7 +197,7 @@ namespace Podium_AutoCAD.UI
             {
                 Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 // It is safe to call SendStringToExecute directly if commands are registered.
-                doc.SendStringToExecute($"{_commandName} ", true, false, true);
+                doc?.SendStringToExecute($"{_commandName} ", true, false, true);
             }
         }
     }

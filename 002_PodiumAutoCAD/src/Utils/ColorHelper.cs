@@ -8,16 +8,15 @@ namespace Podium_AutoCAD.Utils
     {
         /// <summary>
         /// Converts a six-digit hex string, with or without a leading '#', to an RGB colour. Input
-        /// shorter than six characters falls back to ByLayer (index 256); only the first three byte
-        /// pairs are read, so "FF000080" gives red.
+        /// with fewer than six digits after the '#' falls back to ByLayer (index 256); only the
+        /// first three byte pairs are read, so "FF000080" gives red.
         /// </summary>
         public static Autodesk.AutoCAD.Colors.Color HexToAcadColor(string hexString)
         {
-            // The length check counts a leading '#', so "#FFFFF" passes here and then fails in
-            // Substring after trimming; that ArgumentOutOfRangeException is not caught below.
-            if (string.IsNullOrEmpty(hexString) || hexString.Length < 6)
+            // The length check leaves out a leading '#', so "#FFFFF" falls back too.
+            if (string.IsNullOrEmpty(hexString) || hexString.TrimStart('#').Length < 6)
             {
-                return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByColor, 256); // Default
+                return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByLayer, 256); // Default
             }
 
             string hex = hexString.TrimStart('#');
@@ -31,7 +30,7 @@ namespace Podium_AutoCAD.Utils
             }
             catch (FormatException)
             {
-                return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByColor, 256); // Default on parse error
+                return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByLayer, 256); // Default on parse error
             }
         }
 

@@ -42,10 +42,10 @@ namespace Podium_AutoCAD.Utils
 
                     foreach (ObjectId id in msr)
                     {
-                        // Every entity is opened for write, even ones that are skipped. Erased
-                        // objects are not opened (false), and the IsErased check also filters them
-                        // out.
-                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        // Every entity is opened for write, even ones that are skipped, and even on a
+                        // locked layer (true). Erased objects are not opened (false), and the
+                        // IsErased check also filters them out.
+                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         if (entity == null || id.IsErased) continue;
 
                         string? entityElementId = null;
@@ -54,7 +54,7 @@ namespace Podium_AutoCAD.Utils
                         // never get an id and are never recoloured.
                         if ((entity is Solid3d || entity is PolyFaceMesh))
                         {
-                            ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
+                            using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
                             {
                                 entityElementId = AcadFilterHelpers.ExtractElementIdFromXData(extendedData);
@@ -129,14 +129,14 @@ namespace Podium_AutoCAD.Utils
 
                     foreach (ObjectId id in msr)
                     {
-                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         if (entity == null || id.IsErased) continue;
 
                         string? entityElementId = null;
 
                         if ((entity is Solid3d || entity is PolyFaceMesh))
                         {
-                            ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
+                            using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
                             {
                                 entityElementId = AcadFilterHelpers.ExtractElementIdFromXData(extendedData);
@@ -203,14 +203,14 @@ namespace Podium_AutoCAD.Utils
 
                     foreach (ObjectId id in msr)
                     {
-                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         if (entity == null || id.IsErased) continue;
 
                         string? entityElementId = null;
 
                         if ((entity is Solid3d || entity is PolyFaceMesh))
                         {
-                            ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
+                            using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
                             {
                                 entityElementId = AcadFilterHelpers.ExtractElementIdFromXData(extendedData);
@@ -278,13 +278,13 @@ namespace Podium_AutoCAD.Utils
 
                     foreach (ObjectId id in msr)
                     {
-                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         if (entity == null || id.IsErased) continue;
                         string? entityElementId = null;
 
                         if ((entity is Solid3d || entity is PolyFaceMesh))
                         {
-                            ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
+                            using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
                             {
                                 entityElementId = AcadFilterHelpers.ExtractElementIdFromXData(extendedData);
@@ -355,14 +355,14 @@ namespace Podium_AutoCAD.Utils
 
                     foreach (ObjectId id in msr)
                     {
-                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        Entity? entity = trans.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                         if (entity == null || id.IsErased) continue;
 
                         string? entityElementId = null;
 
                         if ((entity is Solid3d || entity is PolyFaceMesh))
                         {
-                            ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
+                            using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
                             {
                                 entityElementId = AcadFilterHelpers.ExtractElementIdFromXData(extendedData);

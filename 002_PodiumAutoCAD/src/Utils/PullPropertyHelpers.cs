@@ -172,13 +172,12 @@ namespace Podium_AutoCAD.Utils
             }
             try
             {
-                // Any write failure is swallowed, so the caller gets no message and no exception
-                // when the save fails.
                 File.WriteAllText(newFilePath, csvContent, Encoding.UTF8);
                 ed.WriteMessage("\nCSV saved to: " + newFilePath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ed.WriteMessage("\nError saving CSV: " + ex.Message);
             }
         }
         #endregion
@@ -303,7 +302,7 @@ namespace Podium_AutoCAD.Utils
                         continue;
                     // Only entities tagged with the PODIUM_DATA application name take part.
                     // Untagged objects are silently ignored.
-                    ResultBuffer? xdata = entity.GetXDataForApplication("PODIUM_DATA");
+                    using ResultBuffer? xdata = entity.GetXDataForApplication("PODIUM_DATA");
                     if (xdata != null)
                     {
                         string id = AcadFilterHelpers.ExtractElementIdFromXData(xdata);
@@ -369,7 +368,7 @@ namespace Podium_AutoCAD.Utils
                 string reportText = sb.ToString();
                 try
                 {
-                    MetricReportForm form = new MetricReportForm();
+                    using MetricReportForm form = new MetricReportForm();
                     form.SetReportText(reportText);
                     // AutoCAD's ShowModalDialog is used so the form blocks as a modal window owned
                     // by the AutoCAD main window.
