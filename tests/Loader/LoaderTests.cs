@@ -123,6 +123,7 @@ namespace Podium.Tests.Loader
 
         [Theory]
         [InlineData("mismatch", "2025", "AutoCAD", "1.0", "Downloaded package hash mismatch")]
+        [InlineData("", "2025", "AutoCAD", "1.0", "Manifest did not contain a sha256 for the package.")]
         [InlineData(null, "2024", "AutoCAD", "1.0", "Manifest autocadVersion '2024' does not match current AutoCAD version '2025'")]
         [InlineData(null, "2025", "Revit", "1.0", "Manifest appId 'Revit' does not match loader appId 'AutoCAD'")]
         [InlineData(null, "2025", "AutoCAD", "9.0", "does not satisfy manifest minLoaderVersion 9.0")]

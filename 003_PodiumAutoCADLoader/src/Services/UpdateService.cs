@@ -115,6 +115,10 @@ namespace Podium_AutoCAD.Loader.Services
                         throw new InvalidOperationException("Downloaded package hash mismatch. Expected=" + manifest.Sha256 + " Actual=" + actualHash);
                     }
                 }
+                else
+                {
+                    throw new InvalidOperationException("Manifest did not contain a sha256 for the package.");
+                }
 
                 if (Directory.Exists(targetFolder))
                 {

@@ -14,7 +14,14 @@ namespace Podium_AutoCAD.Loader.Services
             }
 
             string normalized = new string(value.Trim().TakeWhile(c => char.IsDigit(c) || c == '.').ToArray());
-            return Version.TryParse(normalized, out version);
+            if (!Version.TryParse(normalized, out version))
+            {
+                return false;
+            }
+
+            // Missing parts count as zero, so "1.0" and "1.0.0.0" are the same version.
+            version = new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+            return true;
         }
 
         public static int Compare(string left, string right)
