@@ -18,7 +18,7 @@ public class TenantInfo
         if (string.IsNullOrWhiteSpace(url))
             throw new ArgumentException("URL cannot be empty", nameof(url));
 
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out _))
             throw new ArgumentException($"Invalid URL format: {url}", nameof(url));
 
         // Normalize to base URL before validation
