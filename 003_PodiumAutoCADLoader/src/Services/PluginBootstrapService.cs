@@ -72,10 +72,10 @@ namespace Podium_AutoCAD.Loader.Services
                 string relative = GetRelativePath(sourceDir, file);
                 if (skipLoaderArtifacts)
                 {
-                    string fileIdentityName = Path.GetFileName(file);
-                    if (fileIdentityName.StartsWith("Podium_AutoCAD.Loader", StringComparison.OrdinalIgnoreCase) ||
-                        fileIdentityName.Equals("PackageContents.xml", StringComparison.OrdinalIgnoreCase) ||
-                        fileIdentityName.EndsWith(".lsp", StringComparison.OrdinalIgnoreCase))
+                    string fileName = Path.GetFileName(file);
+                    if (fileName.StartsWith("Podium_AutoCAD.Loader", StringComparison.OrdinalIgnoreCase) ||
+                        fileName.Equals("PackageContents.xml", StringComparison.OrdinalIgnoreCase) ||
+                        fileName.EndsWith(".lsp", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
