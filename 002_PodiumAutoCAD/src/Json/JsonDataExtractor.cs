@@ -93,7 +93,7 @@ namespace Podium_AutoCAD.Json
                     if (primaryType.Equals("polyline3d", StringComparison.OrdinalIgnoreCase))
                     {
                         // Use the extracted Mapper
-                        var mappedPolyline = GeometryMapper.MapDetailedPolylineExtrusion(data, element, relationshipsByTargetId);
+                        var mappedPolyline = GeometryMapper.MapDetailedPolyline3dData(data, element, relationshipsByTargetId);
                         if (mappedPolyline != null) yield return mappedPolyline;
                     }
                     else if (primaryType.Equals("extrusion2d", StringComparison.OrdinalIgnoreCase))
@@ -245,12 +245,12 @@ namespace Podium_AutoCAD.Json
             // The loop collects placements from the leaf UP to the root.
             // The placement chain is reversed to get it in root-to-leaf order for processing.
             placementChain.Reverse();
-                // Placements gathered below a prototype are discarded, so a prototype-bounded
-                // chain returns an empty placement list.
-                if (prototypeStop)
-                {
-                    placementChain.Clear();
-                }
+            // Placements gathered below a prototype are discarded, so a prototype-bounded
+            // chain returns an empty placement list.
+            if (prototypeStop)
+            {
+                placementChain.Clear();
+            }
 
             return (positionPath, placementChain);
         }

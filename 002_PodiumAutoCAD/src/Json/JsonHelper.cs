@@ -48,19 +48,19 @@ namespace Podium_AutoCAD.Json
                 .FirstOrDefault(r => (string)r["targetId"] == elementId && (string)r["type"] == "generates");
 
             // 2. Use the sourceId from that relationship to find the parent placement relationship.
-            JObject relAddressDefinedBy = null;
+            JObject relParentIsDecomposedBy = null;
             if (relGenerates != null)
             {
                 string parentSourceId = (string)relGenerates["sourceId"];
                 if (parentSourceId != null)
                 {
-                    relAddressDefinedBy = relationships
+                    relParentIsDecomposedBy = relationships
                         .OfType<JObject>()
                         .FirstOrDefault(r => (string)r["targetId"] == parentSourceId && (string)r["type"] == "isDecomposedBy");
                 }
             }
 
-            if (relAddressDefinedBy == null)
+            if (relParentIsDecomposedBy == null)
             {
                 ed.WriteMessage($"\n    -> Placement Lookup Failed: The two-step 'generates' placement relationship was not found for element ID {elementId}.");
                 allUpdatesSuccessful = false; // This is likely an error.
@@ -77,10 +77,10 @@ namespace Podium_AutoCAD.Json
                 }
             }
 
-            if (relAddressDefinedBy != null)
+            if (relParentIsDecomposedBy != null)
             {
                 ed.WriteMessage($"\n    --- Applying updates to 'generates' placement (Rel 2) ---");
-                if (!ApplyPlacementDeltas(relAddressDefinedBy, deltaTransform, rotationOnly, ed))
+                if (!ApplyPlacementDeltas(relParentIsDecomposedBy, deltaTransform, rotationOnly, ed))
                 {
                     ed.WriteMessage("    -> ERROR: Failed to update Rel 2 placement facets.");
                     allUpdatesSuccessful = false;

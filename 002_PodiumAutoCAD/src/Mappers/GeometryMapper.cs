@@ -12,7 +12,7 @@ namespace Podium_AutoCAD.Mappers
         /// missing. Unlike the other mappers, it keeps the element even when the placement list is
         /// empty, and it does not catch exceptions.
         /// </summary>
-        public static DetailedPolyline3dData? MapDetailedPolylineExtrusion(JObject data, JObject element, ILookup<string, JObject> relationshipsByTargetId)
+        public static DetailedPolyline3dData? MapDetailedPolyline3dData(JObject data, JObject element, ILookup<string, JObject> relationshipsByTargetId)
         {
             string id = element.SelectToken("id")?.Value<string>();
             if (string.IsNullOrEmpty(id))

@@ -52,7 +52,7 @@ namespace Podium_AutoCAD.Utils
 
                         // Only these two types are read for an element identifier; other entities
                         // never get an id and are never recoloured.
-                        if ((entity is Solid3d || entity is PolyFaceMesh))
+                        if (entity is Solid3d || entity is PolyFaceMesh)
                         {
                             using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
@@ -66,13 +66,13 @@ namespace Podium_AutoCAD.Utils
                             // The identifier match ignores case, and the first record wins when
                             // several share an id. This is a linear scan, so the cost grows with
                             // entities times records.
-                            var metrics = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
-                            if (metrics?.Metrics != null)
+                            var identifier = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
+                            if (identifier?.Metrics != null)
                             {
                                 // A string transport colour takes priority. A missing or
                                 // non-string value falls back to the element's style colour, which
                                 // may be absent too, leaving the entity unchanged.
-                                var transportColor = metrics.Metrics.SelectToken("IcColorMap.transportColor");
+                                var transportColor = identifier.Metrics.SelectToken("IcColorMap.transportColor");
 
                                 if (transportColor != null && transportColor.Type == Newtonsoft.Json.Linq.JTokenType.String)
                                 {
@@ -80,9 +80,9 @@ namespace Podium_AutoCAD.Utils
                                     Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.FromHexString(hex);
                                     entity.Color = acadColor;
                                 }
-                                else if (metrics?.Geometry != null)
+                                else if (identifier?.Geometry != null)
                                 {
-                                    var colorNode = metrics.Geometry.SelectToken("primary.style.value.color");
+                                    var colorNode = identifier.Geometry.SelectToken("primary.style.value.color");
                                     if (colorNode != null)
                                     {
                                         // The style colour goes through JTokenToHexString and then
@@ -134,7 +134,7 @@ namespace Podium_AutoCAD.Utils
 
                         string? entityElementId = null;
 
-                        if ((entity is Solid3d || entity is PolyFaceMesh))
+                        if (entity is Solid3d || entity is PolyFaceMesh)
                         {
                             using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
@@ -145,10 +145,10 @@ namespace Podium_AutoCAD.Utils
 
                         if (!string.IsNullOrEmpty(entityElementId))
                         {
-                            var metrics = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
-                            if (metrics?.Metrics != null)
+                            var identifier = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
+                            if (identifier?.Metrics != null)
                             {
-                                var prefabrication = metrics.Metrics.SelectToken("IcColorMap.prefabricationColor");
+                                var prefabrication = identifier.Metrics.SelectToken("IcColorMap.prefabricationColor");
 
                                 // A non-string prefabrication value such as a number or array
                                 // counts as absent, so the style colour is used instead.
@@ -160,9 +160,9 @@ namespace Podium_AutoCAD.Utils
                                     Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.FromHexString(hex);
                                     entity.Color = acadColor;
                                 }
-                                else if (metrics?.Geometry != null)
+                                else if (identifier?.Geometry != null)
                                 {
-                                    var colorNode = metrics.Geometry.SelectToken("primary.style.value.color");
+                                    var colorNode = identifier.Geometry.SelectToken("primary.style.value.color");
                                     if (colorNode != null)
                                     {
                                         Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.HexToAcadColor(ColorHelper.JTokenToHexString(colorNode) ?? "#FFFFFF");
@@ -208,7 +208,7 @@ namespace Podium_AutoCAD.Utils
 
                         string? entityElementId = null;
 
-                        if ((entity is Solid3d || entity is PolyFaceMesh))
+                        if (entity is Solid3d || entity is PolyFaceMesh)
                         {
                             using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
@@ -219,10 +219,10 @@ namespace Podium_AutoCAD.Utils
 
                         if (!string.IsNullOrEmpty(entityElementId))
                         {
-                            var metrics = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
-                            if (metrics?.Metrics != null)
+                            var identifier = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
+                            if (identifier?.Metrics != null)
                             {
-                                var repetition = metrics.Metrics.SelectToken("IcColorMap.repetitionColor");
+                                var repetition = identifier.Metrics.SelectToken("IcColorMap.repetitionColor");
 
                                 // A non-string repetition value counts as absent, so the style
                                 // colour is used instead.
@@ -234,9 +234,9 @@ namespace Podium_AutoCAD.Utils
                                     Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.FromHexString(hex);
                                     entity.Color = acadColor;
                                 }
-                                else if (metrics?.Geometry != null)
+                                else if (identifier?.Geometry != null)
                                 {
-                                    var colorNode = metrics.Geometry.SelectToken("primary.style.value.color");
+                                    var colorNode = identifier.Geometry.SelectToken("primary.style.value.color");
                                     if (colorNode != null)
                                     {
                                         Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.HexToAcadColor(ColorHelper.JTokenToHexString(colorNode) ?? "#FFFFFF");
@@ -282,7 +282,7 @@ namespace Podium_AutoCAD.Utils
                         if (entity == null || id.IsErased) continue;
                         string? entityElementId = null;
 
-                        if ((entity is Solid3d || entity is PolyFaceMesh))
+                        if (entity is Solid3d || entity is PolyFaceMesh)
                         {
                             using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
@@ -293,10 +293,10 @@ namespace Podium_AutoCAD.Utils
 
                         if (!string.IsNullOrEmpty(entityElementId))
                         {
-                            var metrics = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
-                            if (metrics?.Metrics != null)
+                            var identifier = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
+                            if (identifier?.Metrics != null)
                             {
-                                var assembly = metrics.Metrics.SelectToken("IcColorMap.assemblyColor");
+                                var assembly = identifier.Metrics.SelectToken("IcColorMap.assemblyColor");
 
                                 // A non-string assembly value counts as absent, so the style
                                 // colour is used instead.
@@ -308,9 +308,9 @@ namespace Podium_AutoCAD.Utils
                                     Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.FromHexString(hex);
                                     entity.Color = acadColor;
                                 }
-                                else if (metrics?.Geometry != null)
+                                else if (identifier?.Geometry != null)
                                 {
-                                    var colorNode = metrics.Geometry.SelectToken("primary.style.value.color");
+                                    var colorNode = identifier.Geometry.SelectToken("primary.style.value.color");
                                     if (colorNode != null)
                                     {
                                         Autodesk.AutoCAD.Colors.Color acadColor = ColorHelper.HexToAcadColor(ColorHelper.JTokenToHexString(colorNode) ?? "#FFFFFF");
@@ -360,7 +360,7 @@ namespace Podium_AutoCAD.Utils
 
                         string? entityElementId = null;
 
-                        if ((entity is Solid3d || entity is PolyFaceMesh))
+                        if (entity is Solid3d || entity is PolyFaceMesh)
                         {
                             using ResultBuffer? extendedData = entity.GetXDataForApplication("PODIUM_DATA");
                             if (extendedData != null)
@@ -371,12 +371,12 @@ namespace Podium_AutoCAD.Utils
 
                         if (!string.IsNullOrEmpty(entityElementId))
                         {
-                            var metrics = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
+                            var identifier = allIdentifiers.FirstOrDefault(e => e.ElementId?.Equals(entityElementId, StringComparison.OrdinalIgnoreCase) ?? false);
                             // Unlike the metric commands, this does not need Metrics to be
                             // present.
-                            if (metrics?.Geometry != null)
+                            if (identifier?.Geometry != null)
                             {
-                                var colorNode = metrics.Geometry.SelectToken("primary.style.value.color");
+                                var colorNode = identifier.Geometry.SelectToken("primary.style.value.color");
                                 if (colorNode != null)
                                 {
                                     // Style colours are expected as 0..1 RGB arrays. Any other

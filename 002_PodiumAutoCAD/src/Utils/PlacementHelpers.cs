@@ -26,13 +26,13 @@ namespace Podium_AutoCAD.Utils
                 if (placement is not JObject placementObj)
                     continue;
 
-                if (placementObj.SelectToken("origin") is not JObject p2)
+                if (placementObj.SelectToken("origin") is not JObject originObj)
                     continue;
 
                 var origin = new Point3d(
-                    p2.Value<double>("x"),
-                    p2.Value<double>("y"),
-                    p2.Value<double>("z")
+                    originObj.Value<double>("x"),
+                    originObj.Value<double>("y"),
+                    originObj.Value<double>("z")
                 );
 
                 if (placementObj.SelectToken("xAxis") is not JObject xAxisObj ||
@@ -96,12 +96,12 @@ namespace Podium_AutoCAD.Utils
         }
         public static OriginalPlacementData GetOriginalPlacementData(BlockReference blockRef, Transaction tr)
         {
-            var m = OriginalPlacementData.Invalid;
+            var result = OriginalPlacementData.Invalid;
             using (var rb = blockRef.GetXDataForApplication("PODIUM_DATA"))
             {
                 if (rb == null)
                 {
-                    return m;
+                    return result;
                 }
                 var data = rb.AsArray();
 
@@ -115,7 +115,7 @@ namespace Podium_AutoCAD.Utils
 
                     if (i == 1 && value.TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                     {
-                        m.Id = value.Value.ToString() ?? string.Empty;
+                        result.Id = value.Value.ToString() ?? string.Empty;
                     }
                     else if (value.TypeCode == (int)DxfCode.ExtendedDataReal)
                     {
@@ -131,13 +131,13 @@ namespace Podium_AutoCAD.Utils
 
                 // Fewer than 16 reals or an empty id leaves the result invalid with the identity
                 // matrix.
-                if (matrixValues.Count == 16 && !string.IsNullOrEmpty(m.Id))
+                if (matrixValues.Count == 16 && !string.IsNullOrEmpty(result.Id))
                 {
-                    m.OriginalMatrix = new Matrix3d(matrixValues.ToArray());
-                    m.IsValid = true;
+                    result.OriginalMatrix = new Matrix3d(matrixValues.ToArray());
+                    result.IsValid = true;
                 }
             }
-            return m;
+            return result;
         }
     }
 

@@ -240,11 +240,11 @@ namespace Podium_AutoCAD.ViewModels
         {
             // One local copy is validated, sent and saved. Unlike Username it is never trimmed, so
             // leading or trailing spaces stay part of the password.
-            var cleanPwd = Password;
+            var password = Password;
 
             // Whitespace-only counts as missing. This check runs before any Config change or
             // network call.
-            if (string.IsNullOrWhiteSpace(PodiumUrl) || string.IsNullOrWhiteSpace(Username) || string.IsNullOrWhiteSpace(cleanPwd))
+            if (string.IsNullOrWhiteSpace(PodiumUrl) || string.IsNullOrWhiteSpace(Username) || string.IsNullOrWhiteSpace(password))
             {
                 ErrorMessage = "URL, Username and Password are required";
                 return;
@@ -266,7 +266,7 @@ namespace Podium_AutoCAD.ViewModels
                 var service = new PodiumAuthService(Config);
                 // The trimmed username and untrimmed password are sent. The call is synchronous,
                 // so the command blocks until the server answers.
-                var auth = service.Authenticate(Username.Trim(), cleanPwd);
+                var auth = service.Authenticate(Username.Trim(), password);
 
                 // Null means the server rejected the login. Session, stored credentials and the
                 // current view stay untouched.
@@ -284,7 +284,7 @@ namespace Podium_AutoCAD.ViewModels
                 {
                     // Config.PodiumUrl is the normalized URL, so the normalized form is what
                     // prefills PodiumUrl next time.
-                    CredentialManager.SaveCredentials(Username.Trim(), cleanPwd, Config.PodiumUrl);
+                    CredentialManager.SaveCredentials(Username.Trim(), password, Config.PodiumUrl);
                 }
                 else
                 {
