@@ -139,10 +139,8 @@ namespace Podium_AutoCAD.Commands
                 DataService.Instance.SelectedModelId = pr.StringResult.Trim();
                 ed.WriteMessage("\nPodium Model ID set successfully: " + pr.StringResult.Trim());
 
-                JObject? json = null;
-
                 // retrieve json-serializable object for selected model
-                json = PodiumHelpers.GetDataFromModelId();
+                JObject? json = PodiumHelpers.GetDataFromModelId();
 
                 DataService.Instance.LoadModelData(json);
                 ed.WriteMessage("\nPodium Model Data retrieved successfully");

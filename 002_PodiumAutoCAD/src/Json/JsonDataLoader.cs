@@ -62,14 +62,12 @@ namespace Podium_AutoCAD.Json
                 return;
             }
 
-            string originalAbsolutePath = originalAbsoluteJsonPath;
-
             try
             {
                 // 1. Get the directory path, filename, and extension from the ABSOLUTE original path.
-                string directory = Path.GetDirectoryName(originalAbsolutePath);
-                string fileNameWithoutExt = Path.GetFileNameWithoutExtension(originalAbsolutePath);
-                string extension = Path.GetExtension(originalAbsolutePath);
+                string directory = Path.GetDirectoryName(originalAbsoluteJsonPath);
+                string fileNameWithoutExt = Path.GetFileNameWithoutExtension(originalAbsoluteJsonPath);
+                string extension = Path.GetExtension(originalAbsoluteJsonPath);
 
                 // A bare filename with no folder gives an empty directory, and the save is
                 // abandoned.

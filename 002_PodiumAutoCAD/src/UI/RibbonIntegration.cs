@@ -23,10 +23,6 @@ namespace Podium_AutoCAD.UI
             if (ribbonControl == null)
                 return;
 
-            // This repeats the check just above and has no further effect.
-            if (ribbonControl == null)
-                return;
-
             
             // Check and create the Podium tab if missing
             if (ribbonControl.FindTab(TabName) == null)
@@ -46,14 +42,12 @@ namespace Podium_AutoCAD.UI
             var podiumPanelSource = new RibbonPanelSource { Title = PanelName, Name = PanelName };
             var podiumPanel = new RibbonPanel { Source = podiumPanelSource };
             podiumTab.Panels.Add(podiumPanel);
-            
-            var row1 = new RibbonRowPanel();
 
             // ------------------------ Login -------------------------#            
-            var loginProperties = CreateRibbonButton("Login &\nPull Data", "PODIUM_LOGIN", PodiumCommands.LaunchLoginWindow, "podium_logo_64x64.png", 
+            var login = CreateRibbonButton("Login &\nPull Data", "PODIUM_LOGIN", PodiumCommands.LaunchLoginWindow, "podium_logo_64x64.png", 
                 "Login to Podium and pull project data from the webservice.");
             
-            podiumPanelSource.Items.Add(loginProperties);
+            podiumPanelSource.Items.Add(login);
             
             
             podiumPanelSource.Items.Add(new Autodesk.Windows.RibbonSeparator());

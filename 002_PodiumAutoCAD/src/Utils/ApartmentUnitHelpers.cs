@@ -48,7 +48,6 @@ namespace Podium_AutoCAD.Utils
         {
             Document doc = AcApp.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            Editor ed = doc.Editor;
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
@@ -159,8 +158,8 @@ namespace Podium_AutoCAD.Utils
 
                         // Assignment with Fallback Logic
                         string nature = "spatial";
-                        string Type = "Room";
-                        string TypeName = "Room";
+                        string type = "Room";
+                        string typeName = "Room";
 
                         // These comparisons are exact and case-sensitive. A layer whose stripped
                         // name matches none of them is written as Type "Room" with TypeName
@@ -170,20 +169,20 @@ namespace Podium_AutoCAD.Utils
                             // The lowercase "unit" is the value ExportUnitDataToJson looks for
                             // when it picks the parent element, so both places must spell it the
                             // same way.
-                            Type = "unit";
-                            TypeName = unitName;
+                            type = "unit";
+                            typeName = unitName;
                         }
                         else if (unitType == "Balcony" || unitType == "Void Area")
                         {
                             // Balcony and Void Area become "Zone", which leaves them out of the
                             // room counts and areas in CalculateUnitMetrics.
-                            Type = "Zone";
-                            TypeName = unitType;
+                            type = "Zone";
+                            typeName = unitType;
                         }
                         else if (unitType == "Wall")
                         {
-                            Type = "wall";
-                            TypeName = "Intertenancy wall";
+                            type = "wall";
+                            typeName = "Intertenancy wall";
                         }
 
                         // Criteria for inclusion: transformedCoords must not be null (passed geometry validation)
@@ -195,8 +194,8 @@ namespace Podium_AutoCAD.Utils
                                 UnitHash = unitHash,
                                 UnitGuid = unitGuid,
                                 Nature = nature,
-                                Type = Type,
-                                TypeName = TypeName,
+                                Type = type,
+                                TypeName = typeName,
                                 PolylineHandle = poly.Handle.ToString(),
                                 OriginalCoordinates = originalCoords,
                                 TransformedCoordinates = transformedCoords  // coordinates for JSON output, address metrics.
@@ -225,8 +224,7 @@ namespace Podium_AutoCAD.Utils
             // read from PlacementX and PlacementY.
             CalculateUnitPlacements(allUnitData);
 
-            // The depth argument passed here does not reach the JSON. The geometry and unit height
-            // use their own literal 2.8.
+            // The depth is both the extrusion depth of every element and the unit's height.
             ExportUnitDataToJson(allUnitData, unitName, 2.8);
             return allUnitData;
         }
@@ -408,8 +406,7 @@ namespace Podium_AutoCAD.Utils
             // minimum Y) lands on (0,0). For example, (10,5),(18,5),(18,12),(10,12) becomes
             // (0,0),(8,0),(8,7),(0,7),(0,0).
             Point2d pivot = normalizedPoints[0];
-            double dx = -pivot.X;
-            Matrix2d displaceMatrix = Matrix2d.Displacement(new Vector2d(dx, -pivot.Y));
+            Matrix2d displaceMatrix = Matrix2d.Displacement(new Vector2d(-pivot.X, -pivot.Y));
 
             // Apply displacement to the normalized list, using TransformBy and ORTHO SNAPPING
             for (int i = 0; i < normalizedPoints.Count; i++)
@@ -654,7 +651,6 @@ namespace Podium_AutoCAD.Utils
         private static void ExportUnitDataToJson(List<UnitPolylineData> unitDataList, string unitName, double unitDepth)
         {
             Document doc = AcApp.DocumentManager.MdiActiveDocument;
-            Database db = doc.Database; // Keep in case geometry retrieval needs DB access
             Editor ed = doc.Editor;
 
             if (unitDataList == null || unitDataList.Count == 0)
@@ -719,7 +715,7 @@ namespace Podium_AutoCAD.Utils
                     },
                     value = new Value
                     {
-                        depth = 2.8, // Fixed depth
+                        depth = unitDepth,
                         profile = new Profile
                         {
                             outerLoop = jsonCoords,
@@ -736,9 +732,9 @@ namespace Podium_AutoCAD.Utils
                 // Check if the current item is a Room, Zone or wall (INSIDE the loop)
                 if (item.Type == "Room" || item.Type == "Zone" || item.Type == "wall")
                 {
-                    var unitClassValues = GetValuesByName(item.Name);
-                    var unitClassCode = unitClassValues.Code;
-                    var typeCategory = unitClassValues.Category;
+                    var uniclassValues = GetValuesByName(item.Name);
+                    var uniclassCode = uniclassValues.Code;
+                    var typeCategory = uniclassValues.Category;
 
                     var element = new JsonElementRoom
                     {
@@ -751,9 +747,9 @@ namespace Podium_AutoCAD.Utils
                         dynamicFacets = new DynamicFacetsRoom
                         {
                             name = item.Name,
-                            uniclassCode = unitClassCode,
+                            uniclassCode = uniclassCode,
                             componentType = typeCategory,
-                            metricRefCode = unitClassCode
+                            metricRefCode = uniclassCode
                         }
                     };
 
@@ -803,7 +799,7 @@ namespace Podium_AutoCAD.Utils
                         height = new heightValue
                         {
                             unit = "METER",
-                            value = 2.8
+                            value = unitDepth
                         },
                         length = new lengthValue
                         {

@@ -103,7 +103,7 @@ namespace Podium_AutoCAD.ViewModels
                     return;
                 }
 
-                var modelData = _modelService.GetModel(SelectedScenario.ModelId.ToString());
+                var modelData = _modelService.GetModel(SelectedScenario.ModelId);
 
                 if (modelData == null)
                 {
@@ -149,7 +149,7 @@ namespace Podium_AutoCAD.ViewModels
                 else
                 {
                     // ModelId was checked for null above, so this is the scenario's own model id.
-                    loadedModelId = SelectedScenario.ModelId.ToString() ?? string.Empty;
+                    loadedModelId = SelectedScenario.ModelId;
                     loadedModelType = "scenario";
 
                     DataService.Instance.SelectedModelId = loadedModelId;
