@@ -54,10 +54,6 @@ namespace Autodesk.Windows
         public ImageSource LargeImage { get; set; }
     }
 
-    public class RibbonRowPanel : RibbonItem
-    {
-    }
-
     public class RibbonSeparator : RibbonItem
     {
     }
